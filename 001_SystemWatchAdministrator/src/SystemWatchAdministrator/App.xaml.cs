@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace SystemWatchAdministrator
+{
+    /// <summary>
+    /// Adds nothing to the WPF Application base class.
+    /// </summary>
+    public class App : Application
+    {
+    }
+}
