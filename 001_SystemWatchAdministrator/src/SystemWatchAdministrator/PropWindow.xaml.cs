@@ -8,6 +8,7 @@ namespace SystemWatchAdministrator
     using System.Windows.Input;
     using XProtectSyrovelAdmin;
     using XProtectSyrovelService;
+    using Trigger = XProtectSyrovelService.Trigger;
 
     /// <summary>
     /// Интерфейсное окно конфигурации
