@@ -389,7 +389,7 @@ namespace SystemWatchAdministrator
         /// </summary>
         private void RestartService()
         {
-            ServiceController service = new ServiceController("Milestone System Watch");
+            ServiceController service = new ServiceController("ContosoXProtectSyrovelService");
 
             try
             {
