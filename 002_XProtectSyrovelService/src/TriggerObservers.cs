@@ -71,7 +71,7 @@ namespace XProtectSyrovelService
 
 			string head = string.Format("<{0}>{1} {2} Contoso System WatchService {3} - ",
 				theSeverity,
-				theTimeStamp.ToString("MMM dd hh:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo),
+				theTimeStamp.ToString("MMM dd HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo),
 				theHost,
 				Process.GetCurrentProcess().Id);
 			string note = string.Empty;
