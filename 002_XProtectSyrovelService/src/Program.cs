@@ -23,9 +23,9 @@ namespace XProtectSyrovelService
 		static void Main()
 		{
 			string[] args = Environment.GetCommandLineArgs();
-			// args[0] is the program path. Only the second character of an option counts, so
-			// "/install" acts as -i. The last of -i, -u and -x wins.
-			foreach (string a in args)
+			// args[0] is the program path (or the service host's) and is skipped. Only the second
+			// character of an option counts, so "/install" acts as -i. The last of -i, -u and -x wins.
+			foreach (string a in args.Skip(1))
 			{
 				if (a.Length > 1)
 				{
