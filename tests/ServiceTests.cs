@@ -39,5 +39,29 @@ namespace Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void PollsEachServerAtItsOwnInterval()
+		{
+			using (Peer fast = new Peer())
+			using (Peer slow = new Peer())
+			{
+				// Neither has a status file, so each raises its soft pin on its second poll.
+				Support.DeleteStatus("127.0.0.1");
+				Support.DeleteStatus("localhost");
+				Support.SaveConfig(Support.Server("127.0.0.1", 1, 2, adam: fast), Support.Server("localhost", 10, 2, adam: slow));
+				ServiceSyrovel service = new ServiceSyrovel();
+				try
+				{
+					service.OnStartP();
+					Assert.Equal(Support.Coil(18, true), fast.Next());
+					Assert.Null(slow.Next(2000));
+				}
+				finally
+				{
+					Support.Stop(service);
+				}
+			}
+		}
 	}
 }

@@ -81,12 +81,12 @@ namespace XProtectSyrovelService
 			{
 				trigger.PollXProtectServer();
 
-				// 10 × 300 ms gives 3 s between polls, with Terminate checked every 300 ms.
-				for (int i=0; i<10; i++)
+				// PollingInterval seconds between polls, with Terminate checked every 100 ms.
+				for (int i=0; i<trigger.PollingInterval * 10; i++)
 				{
 					if (Terminate)
 						break;
-					Thread.Sleep(300);
+					Thread.Sleep(100);
 				}
 			}
 		}
