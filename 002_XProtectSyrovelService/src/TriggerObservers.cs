@@ -106,6 +106,8 @@ namespace XProtectSyrovelService
 			List<byte> data = new List<byte>();
 			data.AddRange(Encoding.ASCII.GetBytes(head));
 			data.AddRange(Encoding.UTF8.GetBytes(note));
+			// The newline ends the message for a syslog server that frames TCP lines (RFC 6587).
+			data.Add((byte)'\n');
 			_request = new TcpRequest(_address, _port);
 			Exception ex2 = _request.Send(data.ToArray());
 			_request.Exception = ex2;
