@@ -9,6 +9,28 @@ namespace Tests
 	public class ObserverTests
 	{
 		[Fact]
+		public void AdamWritesTheCoilOfEachPin()
+		{
+			using (Peer adam = new Peer())
+			{
+				TriggerObserverAdam observer = new TriggerObserverAdam(null, "127.0.0.1", adam.Port);
+				for (int pin = 0; pin <= 4; pin++)
+				{
+					observer.OnPinChanged(pin, true);
+					Assert.Equal(Support.Coil(16 + pin, true), adam.Next());
+					observer.OnPinChanged(pin, false);
+					Assert.Equal(Support.Coil(16 + pin, false), adam.Next());
+				}
+
+				bool messageShown = false;
+				observer.OnPinChanged(2, true, ref messageShown);
+				Assert.Equal(Support.Coil(18, true), adam.Next());
+				observer.OnPinChanged(2, false, ref messageShown);
+				Assert.Equal(Support.Coil(18, false), adam.Next());
+			}
+		}
+
+		[Fact]
 		public void SyslogLineCarriesTheTimeInTheTwentyFourHourClock()
 		{
 			// A zone where it is now afternoon, so a 12-hour clock would show another hour.
@@ -47,6 +69,25 @@ namespace Tests
 		private static string Stamp()
 		{
 			return DateTime.Now.ToString("MMM dd HH:mm:ss", CultureInfo.InvariantCulture);
+		}
+
+		[Fact]
+		public void SyslogSendsNothingForPinsOutsideOneToFour()
+		{
+			using (Peer syslog = new Peer())
+			{
+				TriggerObserverSyslog observer = new TriggerObserverSyslog(new Trigger("127.0.0.1"), "127.0.0.1", syslog.Port);
+				observer.OnPinChanged(0, true);
+				observer.OnPinChanged(5, true);
+				Assert.Null(syslog.Next(1000));
+			}
+		}
+
+		[Fact]
+		public void SyslogTestModeThrowsWhenTheHostDoesNotResolve()
+		{
+			TriggerObserverSyslog observer = new TriggerObserverSyslog(null, "nohost.invalid", 1468);
+			Assert.Throws<SocketException>(() => observer.OnPinChanged(1, false));
 		}
 	}
 }

@@ -63,5 +63,70 @@ namespace Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void DesktopModeRaisesAlarmsForAFaultInTheStatusFile()
+		{
+			using (Peer adam = new Peer())
+			using (Peer syslog = new Peer())
+			{
+				Support.SaveConfig(Support.Server("127.0.0.1", adam: adam, syslog: syslog));
+				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Disk,OK", "4,Camera,ERR");
+				ServiceSyrovel service = new ServiceSyrovel();
+				try
+				{
+					service.OnStartP();
+					Assert.Equal(Support.Coil(20, true), adam.Next());
+					Assert.Equal(Support.Coil(16, true), adam.Next());
+					string line = syslog.NextText();
+					Assert.StartsWith("<26>", line);
+					Assert.EndsWith("127.0.0.1: One or more cameras are out of order. \n", line);
+				}
+				finally
+				{
+					Support.Stop(service);
+				}
+
+				// With the threads ended, a new fault is no longer seen.
+				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Disk,ERR", "4,Camera,OK");
+				Assert.Null(adam.Next(2500));
+				Support.DeleteStatus("127.0.0.1");
+			}
+		}
+
+		[Fact]
+		public void FeedsTheAdminToolsPipe()
+		{
+			Support.SaveConfig(Support.Server("127.0.0.1"));
+			using (NamedPipeServerStream pipe = new NamedPipeServerStream("XProtectSyrovelServicePipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+			{
+				ServiceSyrovel service = new ServiceSyrovel();
+				try
+				{
+					service.OnStartP();
+					IAsyncResult connecting = pipe.BeginWaitForConnection(null, null);
+					Assert.True(connecting.AsyncWaitHandle.WaitOne(10000));
+					pipe.EndWaitForConnection(connecting);
+
+					StringBuilder text = new StringBuilder();
+					byte[] buffer = new byte[4096];
+					while (text.ToString().Split('\n').Length < 3)
+					{
+						IAsyncResult reading = pipe.BeginRead(buffer, 0, buffer.Length, null, null);
+						Assert.True(reading.AsyncWaitHandle.WaitOne(10000));
+						int n = pipe.EndRead(reading);
+						Assert.True(n > 0);
+						text.Append(Encoding.UTF8.GetString(buffer, 0, n));
+					}
+					string[] lines = text.ToString().Split('\n');
+					Assert.Equal("RST", lines[0]);
+					Assert.Matches(@"^ADD,127\.0\.0\.1,\d+$", lines[1]);
+				}
+				finally
+				{
+					Support.Stop(service);
+				}
+			}
+		}
 	}
 }
