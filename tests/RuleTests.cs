@@ -43,8 +43,8 @@ namespace Tests
 				Assert.Null(adminRequest.Send(request));
 				for (int n = 0; n < 50 && (serviceRequest.Answer == null || adminRequest.Answer == null); n++)
 					Thread.Sleep(100);
-				Assert.Equal(request, new ArraySegment<byte>(serviceRequest.Answer, 0, 3));
-				Assert.Equal(request, new ArraySegment<byte>(adminRequest.Answer, 0, 3));
+				Assert.Equal(request, serviceRequest.Answer);
+				Assert.Equal(request, adminRequest.Answer);
 				closedPort = peer.Port;
 			}
 

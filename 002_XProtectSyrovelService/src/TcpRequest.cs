@@ -73,6 +73,9 @@ namespace XProtectSyrovelService
 			}
 			catch (Exception ex)
 			{
+				// A failed connect or send leaves no socket open.
+				if (_socket != null)
+					_socket.Close();
 				return ex;
 			}
 			return null;
@@ -80,16 +83,11 @@ namespace XProtectSyrovelService
 
 		private void ReceiveCallback(IAsyncResult ar)
 		{
-			// Set first so a failed receive still leaves a non-null Answer.
-			Answer = new byte[] { 0};
+			byte[] t = (byte[])ar.AsyncState;
 			try
 			{
-				byte[] t = (byte[])ar.AsyncState;
-				_socket.EndReceive(ar);
-				// Answer is the whole 2048-byte buffer; the received byte count is not kept.
-				Answer = t;
-				if (_socket.Connected)
-					_socket.Close();
+				// Answer keeps only the bytes received.
+				Array.Resize(ref t, _socket.EndReceive(ar));
 			}
 			catch (SocketException ex)
 			{
@@ -100,6 +98,13 @@ namespace XProtectSyrovelService
 			catch (Exception ex)
 			{
 				this.Exception = ex;
+			}
+			finally
+			{
+				_socket.Close();
+				// Set last, so a non-null Answer shows that the reply or the Exception is in place,
+				// also after a failed receive.
+				Answer = t;
 			}
 		}
 	}

@@ -96,6 +96,9 @@ namespace XProtectSyrovelService
          }
          catch (Exception outer)
          {
+            // A failed connect or send leaves no socket open.
+            if (_socket != null)
+               _socket.Close();
             return outer;
          }
 
@@ -104,17 +107,12 @@ namespace XProtectSyrovelService
 
       private void ReceiveCallback(IAsyncResult ar)
       {
-         // A non-null Answer shows that the callback ran, even when it then fails.
-         Answer = new byte[1];
+         byte[] buffer = (byte[])ar.AsyncState;
 
          try
          {
-            byte[] buffer = (byte[])ar.AsyncState;
-            _socket.EndReceive(ar);
-
-            Answer = buffer;
-            if (_socket.Connected)
-               _socket.Close();
+            // Answer keeps only the bytes received.
+            Array.Resize(ref buffer, _socket.EndReceive(ar));
          }
          catch (SocketException sockEx)
          {
@@ -126,6 +124,13 @@ namespace XProtectSyrovelService
          catch (Exception x)
          {
             Exception = x;
+         }
+         finally
+         {
+            _socket.Close();
+            // Set last: a non-null Answer shows that the callback ran, even when it failed, and
+            // that the reply or the Exception is in place.
+            Answer = buffer;
          }
       }
    }
