@@ -10,7 +10,7 @@ namespace Tests
 		[Fact]
 		public void StatusTextsComeFromTheResources()
 		{
-			Assert.Equal("Camera failure Disk failure Hardware failure ", new TriggerData { StatusString = "13" }.StatusString);
+			Assert.Equal("Disk failure Camera failure Hardware failure ", new TriggerData { StatusString = "13" }.StatusString);
 			Assert.Equal("OK", new TriggerData { StatusString = "0" }.StatusString);
 			Assert.Equal("Unknown", new TriggerData { StatusString = "-1" }.StatusString);
 		}

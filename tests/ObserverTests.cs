@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Net;
 using System.Net.Sockets;
 using XProtectSyrovelService;
 using Xunit;
@@ -31,7 +32,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void SyslogLineCarriesTheTimeInTheTwentyFourHourClock()
+		public void SyslogLineCarriesTheSenderAndTheTimeInTheTwentyFourHourClock()
 		{
 			// A zone where it is now afternoon, so a 12-hour clock would show another hour.
 			string zone = Environment.GetEnvironmentVariable("TZ");
@@ -49,14 +50,16 @@ namespace Tests
 					string line = syslog.NextText();
 					Assert.StartsWith("<26>", line);
 					Assert.Contains(line.Substring(4, 15), new[] { before, Stamp() });
-					Assert.Contains(" - 127.0.0.1: Disk for recording video is full or defect.", line);
+					Assert.Contains(" - 127.0.0.1: One or more cameras are out of order.", line);
+					// The host field names this machine, the sender.
+					Assert.Contains(" " + Dns.GetHostName() + " Contoso System WatchService ", line);
 
 					before = Stamp();
 					observer.OnPinChanged(3, false);
 					line = syslog.NextText();
 					Assert.StartsWith("<29>", line);
 					Assert.Contains(line.Substring(4, 15), new[] { before, Stamp() });
-					Assert.Contains(" - RESOLVED 127.0.0.1: Disk for recording video is full or defect.", line);
+					Assert.Contains(" - RESOLVED 127.0.0.1: One or more cameras are out of order.", line);
 				}
 			}
 			finally

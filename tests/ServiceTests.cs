@@ -71,7 +71,7 @@ namespace Tests
 			using (Peer syslog = new Peer())
 			{
 				Support.SaveConfig(Support.Server("127.0.0.1", adam: adam, syslog: syslog));
-				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Disk,OK", "4,Camera,ERR");
+				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Camera,OK", "4,Disk,ERR");
 				ServiceSyrovel service = new ServiceSyrovel();
 				try
 				{
@@ -80,7 +80,7 @@ namespace Tests
 					Assert.Equal(Support.Coil(16, true), adam.Next());
 					string line = syslog.NextText();
 					Assert.StartsWith("<26>", line);
-					Assert.EndsWith("127.0.0.1: One or more cameras are out of order. \n", line);
+					Assert.EndsWith("127.0.0.1: Disk for recording video is full or defect. \n", line);
 				}
 				finally
 				{
@@ -88,7 +88,7 @@ namespace Tests
 				}
 
 				// With the threads ended, a new fault is no longer seen.
-				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Disk,ERR", "4,Camera,OK");
+				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Camera,ERR", "4,Disk,OK");
 				Assert.Null(adam.Next(2500));
 				Support.DeleteStatus("127.0.0.1");
 			}

@@ -12,7 +12,7 @@ namespace Tests
 		[Fact]
 		public void TestingAServerReportsContactMissingStatusFileAndNoContact()
 		{
-			Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Disk,OK", "4,Camera,OK");
+			Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Camera,OK", "4,Disk,OK");
 			Support.DeleteStatus("localhost");
 			try
 			{
@@ -39,17 +39,21 @@ namespace Tests
 			Trigger trigger = new Trigger("127.0.0.1", 1, 1);
 			try
 			{
-				Support.WriteStatus("127.0.0.1", DateTime.UtcNow.AddMinutes(-1), "3,Disk,ERR");
+				Support.WriteStatus("127.0.0.1", DateTime.UtcNow.AddMinutes(-1), "3,Camera,ERR");
 				trigger.PollXProtectServer();
 				Assert.Equal(2, trigger.Status);
 
-				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "1,Hard,ERR", "2,Soft,ERR", "3,Disk,err: full", "4,Camera,ERROR", "5,Other,ERR");
+				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "1,Hard,ERR", "2,Soft,ERR", "3,Camera,err: offline", "4,Disk,ERROR", "5,Other,ERR");
 				trigger.PollXProtectServer();
 				Assert.Equal(4 + 8, trigger.Status);
 
-				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Disk,OK", "4,Camera,ERR");
+				Support.WriteStatus("127.0.0.1", DateTime.UtcNow, "3,Camera,OK", "4,Disk,ERR");
 				trigger.PollXProtectServer();
 				Assert.Equal(8, trigger.Status);
+
+				// With no PinChanged handler.
+				trigger.ResetAllPins();
+				Assert.Equal(0, trigger.Status);
 			}
 			finally
 			{

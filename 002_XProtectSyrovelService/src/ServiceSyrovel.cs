@@ -11,7 +11,8 @@ namespace XProtectSyrovelService
 	{
 		private List<Trigger> _triggers = new List<Trigger>();
 		private bool Terminate = false;
-		public static System.Collections.Queue _queue = new System.Collections.Queue();
+		// Synchronized: the trigger threads enqueue while the pipe thread dequeues.
+		public static System.Collections.Queue _queue = System.Collections.Queue.Synchronized(new System.Collections.Queue());
 		private System.ComponentModel.IContainer components = null;
 
 		public ServiceSyrovel()

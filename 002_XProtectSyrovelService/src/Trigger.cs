@@ -110,6 +110,11 @@ namespace XProtectSyrovelService
 					PushPin(1, true);
 					return;
 				}
+				finally
+				{
+					if (pinger != null)
+						pinger.Dispose();
+				}
 
 				// The file is read through the admin$ share, so the service account needs access
 				// to that share on the server.
@@ -219,9 +224,11 @@ namespace XProtectSyrovelService
 			for (int i = 1; i <= _Pins.Count; i++)
 			{
 				_Pins[i - 1].Reset();
-				PinChanged(i, false);
+				if (PinChanged != null)
+					PinChanged(i, false);
 			}
-			PinChanged(0, false);
+			if (PinChanged != null)
+				PinChanged(0, false);
 			_hasValidValue = false;
 		}
 

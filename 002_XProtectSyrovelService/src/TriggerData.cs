@@ -26,7 +26,7 @@ namespace XProtectSyrovelService
 
 		/// <summary>
 		/// Reads as the texts of the set bits, highest first, each followed by a space: "6" gives
-		/// the disk text, then the soft text. The setter parses an integer, and unparsable input
+		/// the camera text, then the soft text. The setter parses an integer, and unparsable input
 		/// leaves 0, the OK text.
 		/// </summary>
 		public string StatusString
@@ -37,9 +37,9 @@ namespace XProtectSyrovelService
 					return _UNKNOWN;
 				string text = string.Empty;
 				if ((_status & 8) == 8)
-					text += _CAM + " ";
-				if ((_status & 4) == 4)
 					text += _DISK + " ";
+				if ((_status & 4) == 4)
+					text += _CAM + " ";
 				if ((_status & 2) == 2)
 					text += _SOFT + " ";
 				if ((_status & 1) == 1)

@@ -57,12 +57,15 @@ namespace XProtectSyrovelService
 			string theHost = null;
 			try
 			{
-				theHost = System.Net.Dns.GetHostEntry(_address).HostName;
+				// The header names this machine, the sender. The server's address is only resolved,
+				// with no reverse lookup, so an IP address always passes.
+				System.Net.Dns.GetHostAddresses(_address);
+				theHost = System.Net.Dns.GetHostName();
 			}
 			catch (Exception ex)
 			{
-				// In test mode the lookup failure reaches the caller. Otherwise it is traced and
-				// this change is not sent.
+				// In test mode a failure to resolve the address reaches the caller. Otherwise it is
+				// traced and this change is not sent.
 				if (_trigger == null)
 					throw ex;
 				Trace.WriteLine(ex.Message);

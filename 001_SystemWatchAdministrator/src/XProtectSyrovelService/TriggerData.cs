@@ -5,8 +5,8 @@ namespace XProtectSyrovelService
     public class TriggerData
     {
         /// <summary>
-        /// These are bit flags: 8 camera, 4 disk, 2 software, 1 hardware; a negative value is
-        /// unknown. For example, 12 lists camera and disk failures.
+        /// These are bit flags: 8 disk, 4 camera, 2 software, 1 hardware, as Trigger's pins; a
+        /// negative value is unknown. For example, 12 lists disk and camera failures.
         /// </summary>
         private int _status;
         public string ServerName { get; set; }
@@ -37,9 +37,9 @@ namespace XProtectSyrovelService
                 {
                     string status = string.Empty;
                     if ((_status & 8) == 8)
-                        status = status + _CAM + " ";
-                    if ((_status & 4) == 4)
                         status = status + _DISK + " ";
+                    if ((_status & 4) == 4)
+                        status = status + _CAM + " ";
                     if ((_status & 2) == 2)
                         status = status + _SOFT + " ";
                     if ((_status & 1) == 1)
