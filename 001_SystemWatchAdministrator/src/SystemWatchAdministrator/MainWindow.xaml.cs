@@ -109,15 +109,20 @@ namespace SystemWatchAdministrator
         {
             public NamedPipeServerStream Pipe;
             public byte[] Bytes;
+            // The decoder and the text after the last newline carry over from one read to the
+            // next, so a line split across two reads is joined again.
+            public Decoder Decoder = Encoding.UTF8.GetDecoder();
+            public string Rest = String.Empty;
         }
 
         private void pipeReceive(IAsyncResult ar)
         {
             PipeReceiveContext context = (PipeReceiveContext)ar.AsyncState;
+            int count;
 
             try
             {
-                context.Pipe.EndRead(ar);
+                count = context.Pipe.EndRead(ar);
             }
             catch
             {
@@ -125,39 +130,32 @@ namespace SystemWatchAdministrator
                 return;
             }
 
+            // Get the lines: only the bytes read are decoded, and every complete line is handled,
+            // in order, before the next read is queued.
+            char[] chars = new char[4096];
+            string[] lines = (context.Rest + new string(chars, 0, context.Decoder.GetChars(context.Bytes, 0, count, chars, 0))).Split('\n');
+            for (int i = 0; i < lines.Length - 1; ++i)
+            {
+                Trace.WriteLine("MiAC: " + lines[i]);
+
+                // Handle the message
+                DisplayLine(lines[i]);
+            }
+
             if (context.Pipe.IsConnected)
             {
                 byte[] bytes = new byte[4096];
-                // The next read is queued before this buffer is decoded, so the pipe keeps
-                // receiving while the line is handled. Each read gets its own 4096-byte buffer, so
-                // the next read cannot overwrite the bytes decoded below.
-                context.Pipe.BeginRead(bytes, 0, 4096, new AsyncCallback(pipeReceive), new PipeReceiveContext() { Pipe = _pipe, Bytes = bytes });
+                context.Pipe.BeginRead(bytes, 0, 4096, new AsyncCallback(pipeReceive), new PipeReceiveContext() { Pipe = _pipe, Bytes = bytes, Decoder = context.Decoder, Rest = lines[lines.Length - 1] });
             }
             else
             {
                 SmokePipe();
-                return;
             }
-
-            // Get the line
-            string line = Encoding.UTF8.GetString(context.Bytes);
-            // Only the text before the first newline is kept. For example, "SET,srv1,OK,disk\n"
-            // becomes "SET,srv1,OK,disk". When there is no newline, or it is at index 0, the
-            // decoded text is used as is.
-            int pos = line.IndexOf('\n');
-            if (pos > 0)
-            {
-                line = line.Substring(0, pos);
-            }
-            Trace.WriteLine("MiAC: " + line);
-
-            // Handle the message
-            DisplayLine(line);
         }
 
         /// <summary>
         /// Runs on the pipe callback thread. The collection is bound to the ListView, so every
-        /// change to it is marshalled through Dispatcher.Invoke.
+        /// read of it and change to it is marshalled through Dispatcher.Invoke.
         /// </summary>
         private void DisplayLine(String line)
         {
@@ -183,18 +181,22 @@ namespace SystemWatchAdministrator
                 // Replace the item with the same server name with the new data
                 string serverName = (fields.Length > 1) ? fields[1] : "?";
                 // Only the first row with a matching server name is replaced. A SET for a server
-                // with no row is dropped.
-                for (int idx = 0; idx < TriggerCollection.Count; ++idx)
+                // with no row is dropped. The search runs on the UI thread too, so the rows cannot
+                // change between finding the index and replacing the row.
+                this.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (TriggerCollection[idx].ServerName.Equals(serverName))
+                    for (int idx = 0; idx < TriggerCollection.Count; ++idx)
                     {
-                        // The lambda captures this copy rather than the loop variable.
-                        int declaredOnlyToAvoidAnonymousMethodIssues = idx;
-                        this.Dispatcher.Invoke(
-                            new Action(() => { TriggerCollection[declaredOnlyToAvoidAnonymousMethodIssues] = new TriggerData() { ServerName = serverName, StatusString = (fields.Length > 2) ? fields[2] : "?", Details = (fields.Length > 3) ? fields[3] : String.Empty }; }));
-                        break;
+                        if (TriggerCollection[idx].ServerName.Equals(serverName))
+                        {
+                            // The lambda captures this copy rather than the loop variable.
+                            int declaredOnlyToAvoidAnonymousMethodIssues = idx;
+                            this.Dispatcher.Invoke(
+                                new Action(() => { TriggerCollection[declaredOnlyToAvoidAnonymousMethodIssues] = new TriggerData() { ServerName = serverName, StatusString = (fields.Length > 2) ? fields[2] : "?", Details = (fields.Length > 3) ? fields[3] : String.Empty }; }));
+                            break;
+                        }
                     }
-                }
+                }));
             }
         }
 
@@ -384,8 +386,8 @@ namespace SystemWatchAdministrator
 
         /// <summary>
         /// Runs on the UI thread and blocks it. It polls every 333 ms until the service is Stopped,
-        /// then until it is Running; neither loop has a timeout. Any exception, such as a missing
-        /// service or no rights, is shown in a message box.
+        /// then waits up to 30 s for it to be Running. Any exception, such as a missing service, no
+        /// rights or a service that stops again while starting, is shown in a message box.
         /// </summary>
         private void RestartService()
         {
@@ -405,12 +407,9 @@ namespace SystemWatchAdministrator
                 }
 
                 service.Start();
-                service.Refresh();
-                while (service.Status != ServiceControllerStatus.Running)
-                {
-                    Thread.Sleep(333);
-                    service.Refresh();
-                }
+                // A service that fails while starting goes back to Stopped and never runs, so the
+                // wait ends with a TimeoutException.
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
             catch (Exception ex)
             {

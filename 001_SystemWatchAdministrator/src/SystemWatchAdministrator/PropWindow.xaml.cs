@@ -294,10 +294,13 @@ namespace SystemWatchAdministrator
 
             // запись параметров конфигурации на диск в конфигурационный файл
             var ex = Configuration.Save();
-            // If the save fails, the dialog stays open with its values so the user can retry or
-            // cancel.
+            // If the save fails, new parameters are taken out of the configuration again, so a
+            // retry adds them only once, and the dialog stays open with its values so the user
+            // can retry or cancel.
             if (ex != null)
             {
+                if (_isNewProps)
+                    Configuration.PropertySets.Remove(_props);
                 MessageBox.Show(ex.Message, Properties.Resources.MainWindowTitle, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
