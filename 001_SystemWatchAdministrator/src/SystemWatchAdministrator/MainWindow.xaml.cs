@@ -189,10 +189,7 @@ namespace SystemWatchAdministrator
                     {
                         if (TriggerCollection[idx].ServerName.Equals(serverName))
                         {
-                            // The lambda captures this copy rather than the loop variable.
-                            int declaredOnlyToAvoidAnonymousMethodIssues = idx;
-                            this.Dispatcher.Invoke(
-                                new Action(() => { TriggerCollection[declaredOnlyToAvoidAnonymousMethodIssues] = new TriggerData() { ServerName = serverName, StatusString = (fields.Length > 2) ? fields[2] : "?", Details = (fields.Length > 3) ? fields[3] : String.Empty }; }));
+                            TriggerCollection[idx] = new TriggerData() { ServerName = serverName, StatusString = (fields.Length > 2) ? fields[2] : "?", Details = (fields.Length > 3) ? fields[3] : String.Empty };
                             break;
                         }
                     }
