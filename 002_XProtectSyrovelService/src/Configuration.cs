@@ -85,8 +85,7 @@ namespace XProtectSyrovelService
 		{
 			get
 			{
-				string name = Path.Combine(ConfigDir, CONFIGFILE);
-				return name;
+				return Path.Combine(ConfigDir, CONFIGFILE);
 			}
 		}
 

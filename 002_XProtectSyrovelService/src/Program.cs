@@ -56,9 +56,7 @@ namespace XProtectSyrovelService
 				Assembly asm = Assembly.GetExecutingAssembly();
 				args2[0] = asm.Location;
 				Array.Copy(args, 2, args2, 1, args.Length - 2);
-				object o = new object();
-				Type t = o.GetType();
-				string s = t.Assembly.Location;
+				string s = typeof(object).Assembly.Location;
 				// InstallUtil.exe is looked up in the folder of the core library, which is the
 				// runtime directory.
 				StringBuilder name = new StringBuilder(s.Substring(0, s.LastIndexOf("\\")));
@@ -77,9 +75,7 @@ namespace XProtectSyrovelService
 				args2[0] = "/u";
 				args2[1] = asm.Location;
 				Array.Copy(args, 2, args2, 2, args.Length-2);
-				object o = new object();
-				Type t = o.GetType();
-				string s = t.Assembly.Location;
+				string s = typeof(object).Assembly.Location;
 				StringBuilder name = new StringBuilder(s.Substring(0, s.LastIndexOf("\\")));
 				name.Append("\\InstallUtil.exe");
 				string str = "/u \"" + asm.Location + "\"";

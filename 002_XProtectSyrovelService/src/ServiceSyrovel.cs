@@ -110,7 +110,7 @@ namespace XProtectSyrovelService
 			{
 				try
 				{
-					Trace.WriteLine(string.Format("MiAS: Try connect XProtectSyrovelServicePipe"));
+					Trace.WriteLine("MiAS: Try connect XProtectSyrovelServicePipe");
 
 					if (_pipe == null)
 					{
@@ -141,7 +141,7 @@ namespace XProtectSyrovelService
 					continue;
 				}
 
-				Trace.WriteLine(string.Format("MiAS: XProtectSyrovelServicePipe connect ok"));
+				Trace.WriteLine("MiAS: XProtectSyrovelServicePipe connect ok");
 				try
 				{
 					// RST clears the tool's list, and the ADD lines rebuild it with the current
@@ -172,7 +172,7 @@ namespace XProtectSyrovelService
 					Trace.WriteLine(string.Format("MiAS: XProtectSyrovelServicePipe exception: {0}", ex.Message));
 				}
 
-				Trace.WriteLine(string.Format("MiAS: XProtectSyrovelServicePipe disconnect."));
+				Trace.WriteLine("MiAS: XProtectSyrovelServicePipe disconnect.");
 
 				_pipe.Close();
 				_pipe = null;
@@ -180,7 +180,7 @@ namespace XProtectSyrovelService
 				Thread.Sleep(1000);
 			}
 
-			Trace.WriteLine(string.Format("MiAS: PipeThread ended."));
+			Trace.WriteLine("MiAS: PipeThread ended.");
 		}
 
 		/// <summary>

@@ -57,10 +57,7 @@ namespace XProtectSyrovelService
 
 			try
 			{
-				AddressFamily ipfamily = AddressFamily.InterNetwork;
-				SocketType sockettype = SocketType.Stream;
-				ProtocolType protocoltype = ProtocolType.Tcp;
-				_socket = new Socket(ipfamily, sockettype, protocoltype);
+				_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				IPEndPoint iPEndPoint = new IPEndPoint(ipaddress, _port);
 				_socket.Connect(iPEndPoint);
 				byte[] answerBytes = new byte[2048];
@@ -83,11 +80,11 @@ namespace XProtectSyrovelService
 
 		private void ReceiveCallback(IAsyncResult ar)
 		{
-			byte[] t = (byte[])ar.AsyncState;
+			byte[] answerBytes = (byte[])ar.AsyncState;
 			try
 			{
 				// Answer keeps only the bytes received.
-				Array.Resize(ref t, _socket.EndReceive(ar));
+				Array.Resize(ref answerBytes, _socket.EndReceive(ar));
 			}
 			catch (SocketException ex)
 			{
@@ -104,7 +101,7 @@ namespace XProtectSyrovelService
 				_socket.Close();
 				// Set last, so a non-null Answer shows that the reply or the Exception is in place,
 				// also after a failed receive.
-				Answer = t;
+				Answer = answerBytes;
 			}
 		}
 	}

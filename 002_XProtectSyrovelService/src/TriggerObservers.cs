@@ -112,8 +112,7 @@ namespace XProtectSyrovelService
 			// The newline ends the message for a syslog server that frames TCP lines (RFC 6587).
 			data.Add((byte)'\n');
 			_request = new TcpRequest(_address, _port);
-			Exception ex2 = _request.Send(data.ToArray());
-			_request.Exception = ex2;
+			_request.Exception = _request.Send(data.ToArray());
 		}
 	}
 

@@ -76,11 +76,7 @@ namespace XProtectSyrovelService
 
          try
          {
-            AddressFamily family = AddressFamily.InterNetwork;
-            SocketType type = SocketType.Stream;
-            ProtocolType protocol = ProtocolType.Tcp;
-
-            _socket = new Socket(family, type, protocol);
+            _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IPEndPoint endpoint = new IPEndPoint(hostip, _port);
             _socket.Connect(endpoint);
 
