@@ -44,14 +44,15 @@ namespace XProtectSyrovelService
 			if (pin <= 0 || pin > 4)
 				return;
 
-			int theFacility;
+			// Severity 2 (critical) for a fault, 5 (notice) when it clears.
+			int theSeverity;
 			if (on)
-				theFacility = 2;
+				theSeverity = 2;
 			else
-				theFacility = 5;
-			// This value goes between the angle brackets of the header: on gives <26>, off gives
-			// <29>.
-			int theSeverity = 24 + theFacility;
+				theSeverity = 5;
+			// The priority, facility 3 (daemon) times 8 plus the severity, goes between the angle
+			// brackets of the header: on gives <26>, off gives <29>.
+			int thePriority = 24 + theSeverity;
 
 			DateTime theTimeStamp = DateTime.Now;
 			string theHost = null;
@@ -73,7 +74,7 @@ namespace XProtectSyrovelService
 			}
 
 			string head = string.Format("<{0}>{1} {2} Contoso System WatchService {3} - ",
-				theSeverity,
+				thePriority,
 				theTimeStamp.ToString("MMM dd HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo),
 				theHost,
 				Process.GetCurrentProcess().Id);
