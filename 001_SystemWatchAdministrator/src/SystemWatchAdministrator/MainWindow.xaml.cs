@@ -243,21 +243,18 @@ namespace SystemWatchAdministrator
 
         private void pipeThreadMain()
         {
-            Action action = null;
-
             while (!Terminate)
             {
                 Trace.WriteLine("MiAC: WaitForConnection");
 
-                // The action is built once and reused on every pass. Each pass adds a "connecting"
-                // row with an empty server name, so Edit and Delete stay disabled.
-                this.Dispatcher.Invoke(
-                    (action != null) ? action : (action = new Action(() =>
+                // Each pass adds a "connecting" row with an empty server name, so Edit and Delete
+                // stay disabled.
+                this.Dispatcher.Invoke(new Action(() =>
                 {
                     TriggerCollection.Add(new TriggerData() { StatusString = "-1", ServerName = String.Empty, Details = Properties.Resources.MainConnectingToService });
                     _listView.SelectedIndex = 0;
                     ValidServerSelected = false;
-                })));
+                }));
                 
                 try
                 {
